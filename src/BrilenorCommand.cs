@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Brilenor.UnityKit.WinBle
+{
+    public class BrilenorCommand 
+    {
+        public BrilenorCommandType type;
+        public int value;
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Brilenor.UnityKit.WinBle
+{
+    public class PositionPatternValue
+    {
+        public int time;
+        public int position;
+    }
+}
