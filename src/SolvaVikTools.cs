@@ -1294,9 +1294,11 @@ namespace Brilenor.UnityKit.WinBle
                 intervalsMs = 100;
             }
             StopAll(toyIds);
+            List<BrilenorCommandType> askedTypes = types;
 
             foreach (var toyId in toyIds)
             {
+                types = new List<BrilenorCommandType>(askedTypes); // 每个设备用自己的副本, 不改调用者的列表和支持表
                 if (!IsConnected(toyId))
                 {
                     onSendCommandErrorEvent.Invoke(toyId, 404);

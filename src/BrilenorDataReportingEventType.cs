@@ -1,0 +1,9 @@
+namespace Brilenor.UnityKit.WinBle
+{
+    public enum BrilenorDataReportingEventType
+    {
+        SHAKE,
+        SHAKE_TIMES,
+        STROKE_SPEED_POSITION
+    }
+}
