@@ -125,7 +125,8 @@ public class JobTests
 
         tools.SetPosition("position-1", 40);
         tools.SetPosition(new List<string>() { "position-1", "position-2" }, 60);
-        Engine.Run(0.5f);
+        Sdk.RunUntil(() => Sdk.Lines("position-1").Count == 2);
+        Engine.Run(0.3f);
 
         Assert.Equal(new[] { "FSetSite:40;", "FSetSite:60;" }, Sdk.Lines("position-1"));
         Assert.Empty(Sdk.Lines("position-2"));
