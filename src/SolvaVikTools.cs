@@ -90,7 +90,7 @@ namespace Brilenor.UnityKit.WinBle
             public string name { get; set; }
             public string address { get; set; }
             public Int32 type { get; set; }
-            public string typeName { get; set; }
+            public string typeName { get; set; } = "Other"; // 支持表里没有的设备按 Other 处理
             public string battery { get; set; }
             public string servicesUuid { get; set; }
             public string readId { get; set; }
@@ -275,8 +275,13 @@ namespace Brilenor.UnityKit.WinBle
                     {
                         list.Add(BrilenorCommandType.THRUSTRING);
                     }
+                    if (tt.func.s)
+                    {
+                        list.Add(BrilenorCommandType.SUCTION);
+                    }
                     if (tt.func.d)
                     {
+                        list.Add(BrilenorCommandType.DEPTH);
                     }
                     if (tt.func.pos)
                     {
@@ -1063,6 +1068,10 @@ namespace Brilenor.UnityKit.WinBle
                 BleApi.ScanCharacteristics(deviceId, serviceUuid);
                 isScanningCharacteristics = true;
             }
+            else
+            {
+                _subscribingIds.Remove(deviceId); // 正在扫描其它设备, 下一轮再连接
+            }
         }
 
 
@@ -1077,7 +1086,7 @@ namespace Brilenor.UnityKit.WinBle
         {
             if (IsConnected(deviceId))
             {
-                byte[] bytes = Encoding.ASCII.GetBytes(text);
+                byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(text); // 每个字符一个字节, 二进制命令原样发送
                 BleApi.BLEData data = new BleApi.BLEData();
                 data.buf = new byte[512];
                 data.size = (short)bytes.Length;
@@ -1595,7 +1604,7 @@ namespace Brilenor.UnityKit.WinBle
                                 }
                                 else if (value > 7 && value < 15)
                                 {
-                                    value = 1;
+                                    value = 2;
                                 }
                                 else if (value > 14 && value < 21)
                                 {
@@ -1628,7 +1637,7 @@ namespace Brilenor.UnityKit.WinBle
                                 }
                                 else if (value > 7 && value < 15)
                                 {
-                                    value = 1;
+                                    value = 2;
                                 }
                                 else if (value > 14 && value < 21)
                                 {
@@ -1679,7 +1688,7 @@ namespace Brilenor.UnityKit.WinBle
                                 }
                                 else if (value > 7 && value < 15)
                                 {
-                                    value = 1;
+                                    value = 2;
                                 }
                                 else if (value > 14 && value < 21)
                                 {
@@ -1712,7 +1721,7 @@ namespace Brilenor.UnityKit.WinBle
                                 }
                                 else if (value > 7 && value < 15)
                                 {
-                                    value = 1;
+                                    value = 2;
                                 }
                                 else if (value > 14 && value < 21)
                                 {
@@ -2058,10 +2067,10 @@ namespace Brilenor.UnityKit.WinBle
                     strokeLow = 100;
                 }
                 byte[] cmd = new byte[] { Convert.ToByte('F'), Convert.ToByte('L'), Convert.ToByte('V'), Convert.ToByte('S'), Convert.ToByte(':'), Convert.ToByte(0x00), Convert.ToByte(0x00), Convert.ToByte(0x00), Convert.ToByte(';') };
-                cmd[5] = (byte)(strokeLow * 5); //速度
+                cmd[5] = (byte)strokeLow; //速度
                 cmd[6] = (byte)positionCommand.strokeLow; //舒适区间起始
                 cmd[7] = (byte)positionCommand.strokeHigh; //舒适区间结束
-                string SolacePro = Encoding.UTF8.GetString(cmd);
+                string SolacePro = Encoding.GetEncoding("ISO-8859-1").GetString(cmd);
                 Write(id, allToysBackground[index].servicesUuid, allToysBackground[index].writeId, SolacePro);
             }
             else
@@ -2344,10 +2353,10 @@ namespace Brilenor.UnityKit.WinBle
                         {
                             pos = 100;
                         }
-                        addPatternList[j].time /= 100;
-                        bytesTemp[0] = (byte)(addPatternList[j].time % 256);
-                        bytesTemp[1] = (byte)(addPatternList[j].time / 256);
-                        bytesTemp[2] = (byte)(addPatternList[j].time / 256 / 256);
+                        int time = addPatternList[j].time / 100; // 不改调用者的列表
+                        bytesTemp[0] = (byte)(time % 256);
+                        bytesTemp[1] = (byte)(time / 256);
+                        bytesTemp[2] = (byte)(time / 256 / 256);
                         bytesTemp[3] = (byte)(pos);
 
                         commands.Add(bytesTemp[0]);

@@ -113,7 +113,13 @@ public class JobTests
         Sdk.RunUntil(() => Sdk.Lines("stroke-1").Count >= 3);
 
         Assert.Equal(new[] { "Thrusting:0;", "FSetSite:0;" }, Sdk.Lines("stroke-1").GetRange(0, 2));
-        Assert.Equal(new byte[] { (byte)'F', (byte)'L', (byte)'V', (byte)'S', (byte)':', 50, 20, 80, (byte)';' }, BleApi.Received("stroke-1")[2]);
+        Assert.Equal(new byte[] { (byte)'F', (byte)'L', (byte)'V', (byte)'S', (byte)':', 10, 20, 80, (byte)';' }, BleApi.Received("stroke-1")[2]);
+
+        // a thrust of 12 is speed 60 of 100, and a byte above 127 goes out as it is
+        stroke.strokeHigh = 200;
+        tools.SendFunctions(new List<string>() { "stroke-1" }, new List<BrilenorCommand>() { stroke, Sdk.Command(THRUSTRING, 12) }, 0, 0, 0);
+        Sdk.RunUntil(() => Sdk.Lines("stroke-1").Count >= 6);
+        Assert.Equal(new byte[] { (byte)'F', (byte)'L', (byte)'V', (byte)'S', (byte)':', 60, 20, 200, (byte)';' }, BleApi.Received("stroke-1")[5]);
     }
 
     [Fact]
@@ -178,6 +184,10 @@ public class JobTests
 
         List<string> lines = Sdk.Lines("stop-1");
         Assert.Equal(new[] { "Vibrate:0;", "Air:Level:0;", "Rotate:0;" }, lines.GetRange(before, lines.Count - before));
+
+        Sdk.Connect("stop-2", 0x5A300001); // "Z0": a symbol that is not in the table
+        tools.StopAll(new List<string>() { "stop-2" });
+        Assert.True(Sdk.RunUntil(() => Sdk.Lines("stop-2").Contains("Depth:0;")));
     }
 
     [Fact]
@@ -234,15 +244,18 @@ public class JobTests
         List<string> events = new List<string>();
         SolvaVikTools.onPatternV2Event.AddListener((action, id, value) => events.Add($"{action} {id} {value}"));
 
-        tools.PatternV2SetUp("v2-1", new List<PositionPatternValue>() { new PositionPatternValue() { time = 1500, position = 20 } });
+        List<PositionPatternValue> points = new List<PositionPatternValue>() { new PositionPatternValue() { time = 1500, position = 20 } };
+        tools.PatternV2SetUp("v2-1", points);
         tools.PlayPatternV2("v2-1");
         tools.StopPatternV2("v2-1");
+        tools.PatternV2SetUp("v2-1", points); // the same points again
 
         List<byte[]> sent = BleApi.Received("v2-1");
         byte[] setUp = { 0xAA, 0x86, 4, 15, 0, 0, 20 };
         Assert.Equal(new List<byte>(setUp) { Sdk.Crc8(setUp) }, sent[0]);
         Assert.Equal(new byte[] { 0xAA, 0x8A, 1, 2, Sdk.Crc8(new byte[] { 0xAA, 0x8A, 1, 2 }) }, sent[1]);
         Assert.Equal(new byte[] { 0xAA, 0x8A, 1, 0, Sdk.Crc8(new byte[] { 0xAA, 0x8A, 1, 0 }) }, sent[2]);
+        Assert.Equal(sent[0], sent[3]);
 
         BleApi.SendFromToy("v2-1", new byte[] { 0xAA, 0x86, 1, 0, 7 });
         BleApi.SendFromToy("v2-1", new byte[] { 0xAA, 0x8A, 1, 2 });

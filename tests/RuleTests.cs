@@ -33,13 +33,14 @@ public class RuleTests
     [Fact]
     public void AToyWhoseCharacteristicsAreNotKnownIsScannedBeforeSubscribing()
     {
-        bool connected = false;
-        SolvaVikTools.onConnectChangeEvent.AddListener((id, result) => { if (id == "unknown-1") connected = result; });
+        List<string> connected = new List<string>();
+        SolvaVikTools.onConnectChangeEvent.AddListener((id, result) => { if (id.StartsWith("unknown-") && result) connected.Add(id); });
         BleApi.PutInRange(Sdk.Toy("unknown-1", Sdk.Vibe, 0)); // an update without the toy's type
+        BleApi.PutInRange(Sdk.Toy("unknown-2", Sdk.Flex, 0)); // scanned after the first
         Sdk.Scan();
 
-        tools.ConnectToys(new List<string>() { "unknown-1" });
-        Assert.True(Sdk.RunUntil(() => connected));
+        tools.ConnectToys(new List<string>() { "unknown-1", "unknown-2" });
+        Assert.True(Sdk.RunUntil(() => connected.Count == 2));
         tools.GetBattery("unknown-1");
 
         Assert.True(Sdk.RunUntil(() => Sdk.Lines("unknown-1").Contains("Battery,GETBTY")));
@@ -88,11 +89,11 @@ public class RuleTests
     {
         Sdk.Connect("all-types-1", Sdk.Flex);
 
-        tools.SendPattern(new List<string>() { "all-types-1" }, new List<BrilenorCommandType>(), new List<int>() { 5 }, 0.4f, 200);
+        tools.SendPattern(new List<string>() { "all-types-1" }, new List<BrilenorCommandType>(), new List<int>() { 10 }, 0.4f, 200);
         Sdk.RunUntil(() => Sdk.Lines("all-types-1").FindAll(l => l == "Vibrate3:0;").Count == 2);
 
         List<string> lines = Sdk.Lines("all-types-1");
-        Assert.Equal(new[] { "Finger:0;", "Vibrate3:0;", "Finger:5;", "Vibrate3:5;" }, lines.GetRange(0, 4));
+        Assert.Equal(new[] { "Finger:0;", "Vibrate3:0;", "Depth:0;", "Finger:10;", "Vibrate3:10;", "Depth:2;" }, lines.GetRange(0, 6)); // 8..14 is depth level 2
     }
 
     [Fact]
@@ -106,7 +107,7 @@ public class RuleTests
 
         Assert.Contains("Finger:5;", Sdk.Lines("own-types-1"));
         Assert.Contains("Slap:5;", Sdk.Lines("own-types-2"));
-        Assert.Equal(new[] { FINGERING, VIBTATE3 }, tools.GetSupportCommandsByType("flex"));
+        Assert.Equal(new[] { FINGERING, VIBTATE3, DEPTH }, tools.GetSupportCommandsByType("flex"));
     }
 
     [Fact]
