@@ -19,7 +19,7 @@ namespace Brilenor.UnityKit.WinBle
         private static Dictionary<string, bool> isConnected = new Dictionary<string, bool>();
         public bool isConnectingOrDisConnecting()
         {
-            return isConnecnting || isDisConnecting;
+            return isConnecting || isDisConnecting;
         }
         public static SolvaVikTools Instance;
         public static OnWinbleAddToyEvent onGetToyEvent = new OnWinbleAddToyEvent(); // 获取到设备event
@@ -43,12 +43,12 @@ namespace Brilenor.UnityKit.WinBle
         private bool isScanningCharacteristics = false; // 正在扫描characteristics
         private bool isSubscribed = false;// 已经订阅某个device id, 相当于开启监听
         private Dictionary<string, Coroutine> myCoroutine = new Dictionary<string, Coroutine>();    // 控制send functions的协程对象
-        private Dictionary<string, Coroutine> patternCououtine = new Dictionary<string, Coroutine>(); // 控制send patterns陀螺的协程
+        private Dictionary<string, Coroutine> patternCoroutines = new Dictionary<string, Coroutine>(); // 控制send patterns陀螺的协程
 
         private Dictionary<string, string> allToysType = new Dictionary<string, string>();
 
         private object lockObj = new object();      // 锁对象
-        private bool isConnecnting = false;
+        private bool isConnecting = false;
         private bool isDisConnecting = false;
         private HashSet<string> _subscribingIds = new HashSet<string>(); // 正在等待配置完成的设备 id
         private Dictionary<string, float> _subscribingTime = new Dictionary<string, float>(); // 设备开始配置的根时间time.realtimeSinceStartup, 用于判断配置是否已超时
@@ -496,7 +496,7 @@ namespace Brilenor.UnityKit.WinBle
         {
             if (Time.realtimeSinceStartup > lastSendTime + 0.11f)
             {
-                BleApi.BLEData data = GetOrAddToWirteList(default(BleApi.BLEData));
+                BleApi.BLEData data = GetOrAddToWriteList(default(BleApi.BLEData));
                 if (data.size != 0)
                 {
                     BleApi.SendData(in data);
@@ -904,7 +904,7 @@ namespace Brilenor.UnityKit.WinBle
                     if (!connectIds.Contains(id))
                     {
                         connectIds.Add(id);
-                        isConnecnting = true;
+                        isConnecting = true;
                     }
 
                 }
@@ -916,7 +916,7 @@ namespace Brilenor.UnityKit.WinBle
                     }
                     if (connectIds.Count == 0)
                     {
-                        isConnecnting = false;
+                        isConnecting = false;
                         onConnectToysCompletedEvent.Invoke();
                     }
                 }
@@ -1095,14 +1095,14 @@ namespace Brilenor.UnityKit.WinBle
                 data.characteristicUuid = characteristicId;
                 for (int i = 0; i < bytes.Length; i++)
                     data.buf[i] = bytes[i];
-                GetOrAddToWirteList(data, true);
+                GetOrAddToWriteList(data, true);
             }
             else
             {
             }
         }
 
-        private BleApi.BLEData GetOrAddToWirteList(BleApi.BLEData data, bool isAdd = false)
+        private BleApi.BLEData GetOrAddToWriteList(BleApi.BLEData data, bool isAdd = false)
         {
             lock (sendLockObj)
             {
@@ -1280,13 +1280,13 @@ namespace Brilenor.UnityKit.WinBle
                 }
 
                 //如果支持双震发送协程
-                if (patternCououtine.ContainsKey(toyId))
+                if (patternCoroutines.ContainsKey(toyId))
                 {
-                    patternCououtine[toyId] = StartCoroutine(PatternIEnumarator(toyId, typeList.Contains(BrilenorCommandType.VIBTATE1) && typeList.Contains(BrilenorCommandType.VIBTATE2)));
+                    patternCoroutines[toyId] = StartCoroutine(PatternIEnumerator(toyId, typeList.Contains(BrilenorCommandType.VIBTATE1) && typeList.Contains(BrilenorCommandType.VIBTATE2)));
                 }
                 else
                 {
-                    patternCououtine.Add(toyId, StartCoroutine(PatternIEnumarator(toyId, typeList.Contains(BrilenorCommandType.VIBTATE1) && typeList.Contains(BrilenorCommandType.VIBTATE2))));
+                    patternCoroutines.Add(toyId, StartCoroutine(PatternIEnumerator(toyId, typeList.Contains(BrilenorCommandType.VIBTATE1) && typeList.Contains(BrilenorCommandType.VIBTATE2))));
                 }
             }
         }
@@ -1364,13 +1364,13 @@ namespace Brilenor.UnityKit.WinBle
                     myCoroutine.Add(toyId, StartCoroutine(SendPatternIEnumerator(toyId, types, strengthValues.ToArray(), timeSec, intervalsMs)));
                 }
                 //如果支持双震发送协程
-                if (patternCououtine.ContainsKey(toyId))
+                if (patternCoroutines.ContainsKey(toyId))
                 {
-                    patternCououtine[toyId] = StartCoroutine(PatternIEnumarator(toyId, isDoubleVibrate));
+                    patternCoroutines[toyId] = StartCoroutine(PatternIEnumerator(toyId, isDoubleVibrate));
                 }
                 else
                 {
-                    patternCououtine.Add(toyId, StartCoroutine(PatternIEnumarator(toyId, isDoubleVibrate)));
+                    patternCoroutines.Add(toyId, StartCoroutine(PatternIEnumerator(toyId, isDoubleVibrate)));
                 }
             }
         }
@@ -1441,16 +1441,16 @@ namespace Brilenor.UnityKit.WinBle
                     StopCoroutine(myCoroutine[toyId]);
                 }
 
-                if (patternCououtine.ContainsKey(toyId))
+                if (patternCoroutines.ContainsKey(toyId))
                 {
-                    StopCoroutine(patternCououtine[toyId]);
+                    StopCoroutine(patternCoroutines[toyId]);
                 }
                 Stop(toyId);
             }
         }
 
 
-        private IEnumerator PatternIEnumarator(string toyId, bool isDoubleVibrate)
+        private IEnumerator PatternIEnumerator(string toyId, bool isDoubleVibrate)
         {
             var startTime = Time.realtimeSinceStartup;
             float time = isDoubleVibrate ? 0.21f : 0.11f;//双震动，0.21s震动一次，否则0.11s震动一次
@@ -1751,9 +1751,9 @@ namespace Brilenor.UnityKit.WinBle
                     }
                 }
             }
-            if (patternCououtine.ContainsKey(toyId))
+            if (patternCoroutines.ContainsKey(toyId))
             {
-                StopCoroutine(patternCououtine[toyId]);
+                StopCoroutine(patternCoroutines[toyId]);
             }
             if (isSupportMultiply)
             {
