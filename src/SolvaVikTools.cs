@@ -42,7 +42,7 @@ namespace Brilenor.UnityKit.WinBle
         private bool isScanningServices = false;  // 正在扫描service
         private bool isScanningCharacteristics = false; // 正在扫描characteristics
         private bool isSubscribed = false;// 已经订阅某个device id, 相当于开启监听
-        private Dictionary<string, Coroutine> myCoroutine = new Dictionary<string, Coroutine>();    // 控制send functions的协程对象
+        private Dictionary<string, Coroutine> sendCoroutines = new Dictionary<string, Coroutine>();    // 控制send functions的协程对象
         private Dictionary<string, Coroutine> patternCoroutines = new Dictionary<string, Coroutine>(); // 控制send patterns陀螺的协程
 
         private Dictionary<string, string> allToysType = new Dictionary<string, string>();
@@ -68,7 +68,7 @@ namespace Brilenor.UnityKit.WinBle
 
         private object patternLock = new object();
 
-        private List<SendStr> listSendCommand = new List<SendStr>();
+        private List<QueuedCommand> listSendCommand = new List<QueuedCommand>();
 
         private class ConnectResult
         {
@@ -76,7 +76,7 @@ namespace Brilenor.UnityKit.WinBle
             public string id { get; set; }
             public bool result { get; set; }
         }
-        private class SendStr
+        private class QueuedCommand
         {
             public BrilenorCommandType commandType;
             public int value;
@@ -109,7 +109,7 @@ namespace Brilenor.UnityKit.WinBle
 
 
 
-        private class SupportClasses
+        private class SupportConfig
         {
             public string info;
         }
@@ -118,7 +118,7 @@ namespace Brilenor.UnityKit.WinBle
 
 
 
-        private class MyClass
+        private class ToySupport
         {
             public List<string> symbol;
             public string type;
@@ -153,14 +153,14 @@ namespace Brilenor.UnityKit.WinBle
         private void Awake()
         {
             GetSupport();
-            StartCoroutine(ConnectToys());
+            StartCoroutine(ConnectToysIEnumerator());
         }
 
         /// <summary>
         /// 连接设备协程
         /// </summary>
         /// <returns></returns>
-        private IEnumerator ConnectToys()
+        private IEnumerator ConnectToysIEnumerator()
         {
             while (true)
             {
@@ -234,85 +234,85 @@ namespace Brilenor.UnityKit.WinBle
         /// </summary>
         private void GetSupport()
         {
-            String s = getSupportText();
-            if (s != "")
+            String text = getSupportText();
+            if (text != "")
             {
-                SupportClasses temp = BrilenorJsonUtils.ToObject<SupportClasses>(s);
-                List<MyClass> ss = BrilenorJsonUtils.ToObject<List<MyClass>>(temp.info);
-                for (int i = 0; i < ss.Count; i++)
+                SupportConfig config = BrilenorJsonUtils.ToObject<SupportConfig>(text);
+                List<ToySupport> toySupports = BrilenorJsonUtils.ToObject<List<ToySupport>>(config.info);
+                for (int i = 0; i < toySupports.Count; i++)
                 {
-                    MyClass tt = ss[i];
+                    ToySupport toySupport = toySupports[i];
                     List<BrilenorCommandType> list = new List<BrilenorCommandType>();
-                    if (tt.func.f)
+                    if (toySupport.func.f)
                     {
                         list.Add(BrilenorCommandType.FINGERING);
                     }
-                    if (tt.func.v)
+                    if (toySupport.func.v)
                     {
                         list.Add(BrilenorCommandType.VIBTATE);
                     }
-                    if (tt.func.p)
+                    if (toySupport.func.p)
                     {
                         list.Add(BrilenorCommandType.PUMP);
                     }
-                    if (tt.func.v1)
+                    if (toySupport.func.v1)
                     {
                         list.Add(BrilenorCommandType.VIBTATE1);
                     }
-                    if (tt.func.v2)
+                    if (toySupport.func.v2)
                     {
                         list.Add(BrilenorCommandType.VIBTATE2);
                     }
-                    if (tt.func.v3)
+                    if (toySupport.func.v3)
                     {
                         list.Add(BrilenorCommandType.VIBTATE3);
                     }
-                    if (tt.func.r)
+                    if (toySupport.func.r)
                     {
                         list.Add(BrilenorCommandType.ROTATE);
                     }
-                    if (tt.func.t)
+                    if (toySupport.func.t)
                     {
                         list.Add(BrilenorCommandType.THRUSTRING);
                     }
-                    if (tt.func.s)
+                    if (toySupport.func.s)
                     {
                         list.Add(BrilenorCommandType.SUCTION);
                     }
-                    if (tt.func.d)
+                    if (toySupport.func.d)
                     {
                         list.Add(BrilenorCommandType.DEPTH);
                     }
-                    if (tt.func.pos)
+                    if (toySupport.func.pos)
                     {
                         list.Add(BrilenorCommandType.POSITION);
                     }
-                    if (tt.func.o)
+                    if (toySupport.func.o)
                     {
                         list.Add(BrilenorCommandType.OSCILLATE);
                     }
-                    if (!BrilenorSupportCommands.ContainsKey(tt.type.ToLower())) BrilenorSupportCommands.Add(tt.type.ToLower(), list);
+                    if (!BrilenorSupportCommands.ContainsKey(toySupport.type.ToLower())) BrilenorSupportCommands.Add(toySupport.type.ToLower(), list);
 
-                    foreach (String str in tt.symbol)
+                    foreach (String str in toySupport.symbol)
                     {
                         if (!BrilenorSupportCommands.ContainsKey(str.ToLower()))
                         {
                             BrilenorSupportCommands.Add(str.ToLower(), list);
-                            wordToType.Add(str.ToLower(), tt.type.ToLower());
+                            wordToType.Add(str.ToLower(), toySupport.type.ToLower());
                         }
                     }
-                    if (tt.supportMultiply != null && tt.supportMultiply.Count > 0)
+                    if (toySupport.supportMultiply != null && toySupport.supportMultiply.Count > 0)
                     {
-                        if (!supportMultiplyDic.ContainsKey(tt.type.ToLower()))
+                        if (!supportMultiplyDic.ContainsKey(toySupport.type.ToLower()))
                         {
-                            supportMultiplyDic.Add(tt.type.ToLower(), tt.supportMultiply[0]);
+                            supportMultiplyDic.Add(toySupport.type.ToLower(), toySupport.supportMultiply[0]);
                         }
                     }
-                    if (tt.motors != null && tt.motors.Count > 0)
+                    if (toySupport.motors != null && toySupport.motors.Count > 0)
                     {
                         SupportMotors supply = new SupportMotors();
                         supply.motorsCommand = new List<BrilenorCommandType>();
-                        foreach (List<string> list2 in tt.motors)
+                        foreach (List<string> list2 in toySupport.motors)
                         {
                             if (list2.Count > 0)
                             {
@@ -363,9 +363,9 @@ namespace Brilenor.UnityKit.WinBle
                                 }
                             }
                         }
-                        if (!supportMotorsDic.ContainsKey(tt.type.ToLower()))
+                        if (!supportMotorsDic.ContainsKey(toySupport.type.ToLower()))
                         {
-                            supportMotorsDic.Add(tt.type.ToLower(), supply);
+                            supportMotorsDic.Add(toySupport.type.ToLower(), supply);
                         }
                     }
                 }
@@ -505,11 +505,11 @@ namespace Brilenor.UnityKit.WinBle
                 }
             }
 
-            BleApi.DeviceUpdate res = default(BleApi.DeviceUpdate);
-            BleApi.ScanStatus scanStatus = BleApi.PollDevice(ref res);
+            BleApi.DeviceUpdate device = default(BleApi.DeviceUpdate);
+            BleApi.ScanStatus scanStatus = BleApi.PollDevice(ref device);
             if (scanStatus == BleApi.ScanStatus.AVAILABLE)
             {
-                OnDataChange(res);
+                OnDataChange(device);
             }
             else if (scanStatus == BleApi.ScanStatus.FINISHED)
             {
@@ -520,16 +520,16 @@ namespace Brilenor.UnityKit.WinBle
             // 发现一个services 之后会自动终止
             if (isScanningServices)
             {
-                BleApi.Service res2 = default;
+                BleApi.Service service = default;
                 do
                 {
-                    scanStatus = BleApi.PollService(out res2);
+                    scanStatus = BleApi.PollService(out service);
                     if (scanStatus == BleApi.ScanStatus.AVAILABLE)
                     {
-                        string uuid = res2.uuid;
+                        string uuid = service.uuid;
                         if (uuid.Contains("-BBD5-A6920E4C5653".ToLower()) || uuid.Contains("-BBD5-A6920E4C5653"))
                         {
-                            int index = allToysBackground.FindIndex(t => t.id == res2.id);
+                            int index = allToysBackground.FindIndex(t => t.id == service.id);
                             if (index != -1)
                             {
                                 BrilenorMyWinBleToy toy = allToysBackground[index];
@@ -553,27 +553,27 @@ namespace Brilenor.UnityKit.WinBle
             // 发现一个Characteristics 之后会自动终止
             if (isScanningCharacteristics)
             {
-                BleApi.Characteristic res3 = default;
+                BleApi.Characteristic characteristic = default;
                 do
                 {
-                    scanStatus = BleApi.PollCharacteristic(out res3);
+                    scanStatus = BleApi.PollCharacteristic(out characteristic);
 
                     if (scanStatus == BleApi.ScanStatus.AVAILABLE)
                     {
-                        string[] list = res3.uuid.Split('-');
+                        string[] list = characteristic.uuid.Split('-');
                         if (list.Length > 0)
                         {
                             int pre = System.Convert.ToInt32(list[0].Substring(1), 16);
-                            int index = allToysBackground.FindIndex(t => t.id == res3.id);
+                            int index = allToysBackground.FindIndex(t => t.id == characteristic.id);
                             if (index != -1)
                             {
                                 if (pre == allToysBackground[index].pre + 1)
                                 {
-                                    allToysBackground[index].writeId = res3.uuid;
+                                    allToysBackground[index].writeId = characteristic.uuid;
                                 }
                                 else if (pre == allToysBackground[index].pre + 2)
                                 {
-                                    allToysBackground[index].readId = res3.uuid;
+                                    allToysBackground[index].readId = characteristic.uuid;
 
                                     Subscribe(allToysBackground[index].id, allToysBackground[index].servicesUuid, allToysBackground[index].readId);
                                 }
@@ -591,17 +591,17 @@ namespace Brilenor.UnityKit.WinBle
             if (isSubscribed)
             {
                 // 监听接收消息
-                BleApi.BLEData res4 = default;
-                while (BleApi.PollData(out res4))
+                BleApi.BLEData received = default;
+                while (BleApi.PollData(out received))
                 {
-                    string id = res4.deviceId;
-                    string text = Encoding.ASCII.GetString(res4.buf);
+                    string id = received.deviceId;
+                    string text = Encoding.ASCII.GetString(received.buf);
                     if (text.Contains("CheckDR") && !text.Contains("unkown,CheckDR"))
                     {
-                        int linq = allToys.FindIndex(t => t.id == id);
-                        if (linq != -1)
+                        int toyIndex = allToys.FindIndex(t => t.id == id);
+                        if (toyIndex != -1)
                         {
-                            allToys[linq].isSupportDataReporting = true;
+                            allToys[toyIndex].isSupportDataReporting = true;
                         }
 
                         BrilenorForUnity.QueueOnMainThread(() =>
@@ -651,14 +651,14 @@ namespace Brilenor.UnityKit.WinBle
                         SolvaVikToy toy = allToys.Find(t => t.id == id);
                         toy.battery = battery;
                     }
-                    else if (res4.buf[0] == 170 && (res4.buf[1] == 133 || res4.buf[1] == 134 || res4.buf[1] == 135))
+                    else if (received.buf[0] == 170 && (received.buf[1] == 133 || received.buf[1] == 134 || received.buf[1] == 135))
                     {
-                        int value = Convert.ToInt32(res4.buf[4]);
-                        onPatternV2Event.Invoke(PatternV2ActionType.SETUP, res4.deviceId, value);
+                        int value = Convert.ToInt32(received.buf[4]);
+                        onPatternV2Event.Invoke(PatternV2ActionType.SETUP, received.deviceId, value);
                     }
-                    else if (res4.buf[0] == 170 && res4.buf[1] == 138)
+                    else if (received.buf[0] == 170 && received.buf[1] == 138)
                     {
-                        onPatternV2Event.Invoke(PatternV2ActionType.PLAY_OR_STOP, res4.deviceId, 0);
+                        onPatternV2Event.Invoke(PatternV2ActionType.PLAY_OR_STOP, received.deviceId, 0);
                     }
                     else if (text.StartsWith("H:"))
                     {
@@ -809,7 +809,7 @@ namespace Brilenor.UnityKit.WinBle
                 {
                     bool isSet = false;
                     BrilenorMyWinBleToy toy = allToysBackground.Find(t => t.id == deviceUpdate.id);
-                    SolvaVikToy linqToy = allToys.Find(t => t.id == deviceUpdate.id);
+                    SolvaVikToy solvaVikToy = allToys.Find(t => t.id == deviceUpdate.id);
                     if (toy == null)
                     {
                         toy = new BrilenorMyWinBleToy();
@@ -851,9 +851,9 @@ namespace Brilenor.UnityKit.WinBle
                             {
                                 isConnected.Add(deviceUpdate.id, deviceUpdate.isConnected);
                             }
-                            if (linqToy != null)
+                            if (solvaVikToy != null)
                             {
-                                linqToy.isConnected = toy.isConnected;
+                                solvaVikToy.isConnected = toy.isConnected;
                             }
                         }
                         toy.address = deviceUpdate.address;
@@ -1205,13 +1205,13 @@ namespace Brilenor.UnityKit.WinBle
                 }
 
 
-                if (myCoroutine.ContainsKey(toyId))
+                if (sendCoroutines.ContainsKey(toyId))
                 {
-                    myCoroutine[toyId] = StartCoroutine(SendFunctionsIEnumerator(toyId, newCommands, timeSec, loopRunningSec, loopPauseSec));
+                    sendCoroutines[toyId] = StartCoroutine(SendFunctionsIEnumerator(toyId, newCommands, timeSec, loopRunningSec, loopPauseSec));
                 }
                 else
                 {
-                    myCoroutine.Add(toyId, StartCoroutine(SendFunctionsIEnumerator(toyId, newCommands, timeSec, loopRunningSec, loopPauseSec)));
+                    sendCoroutines.Add(toyId, StartCoroutine(SendFunctionsIEnumerator(toyId, newCommands, timeSec, loopRunningSec, loopPauseSec)));
                 }
             }
 
@@ -1263,20 +1263,20 @@ namespace Brilenor.UnityKit.WinBle
                 {
                     typeList = BrilenorSupportCommands["Other"];
                 }
-                int[][] list = {
+                int[][] presets = {
                 new int[] { 8, 10, 12, 20, 14, 20, 14, 20, 20, 0 },
                 new int[] { 8, 10, 12, 14, 20, 20, 0 },
                 new int[] { 20, 0 },
                 new int[] { 8, 10, 12, 14, 16, 20, 16, 14, 12, 10, 8 }
                 };
                 listSendCommand.Clear();
-                if (myCoroutine.ContainsKey(toyId))
+                if (sendCoroutines.ContainsKey(toyId))
                 {
-                    myCoroutine[toyId] = StartCoroutine(SendPatternIEnumerator(toyId, typeList, list[mode - 1], timeSec, 500));
+                    sendCoroutines[toyId] = StartCoroutine(SendPatternIEnumerator(toyId, typeList, presets[mode - 1], timeSec, 500));
                 }
                 else
                 {
-                    myCoroutine.Add(toyId, StartCoroutine(SendPatternIEnumerator(toyId, typeList, list[mode - 1], timeSec, 500)));
+                    sendCoroutines.Add(toyId, StartCoroutine(SendPatternIEnumerator(toyId, typeList, presets[mode - 1], timeSec, 500)));
                 }
 
                 //如果支持双震发送协程
@@ -1355,13 +1355,13 @@ namespace Brilenor.UnityKit.WinBle
                         }
                     }
                 }
-                if (myCoroutine.ContainsKey(toyId))
+                if (sendCoroutines.ContainsKey(toyId))
                 {
-                    myCoroutine[toyId] = StartCoroutine(SendPatternIEnumerator(toyId, types, strengthValues.ToArray(), timeSec, intervalsMs));
+                    sendCoroutines[toyId] = StartCoroutine(SendPatternIEnumerator(toyId, types, strengthValues.ToArray(), timeSec, intervalsMs));
                 }
                 else
                 {
-                    myCoroutine.Add(toyId, StartCoroutine(SendPatternIEnumerator(toyId, types, strengthValues.ToArray(), timeSec, intervalsMs)));
+                    sendCoroutines.Add(toyId, StartCoroutine(SendPatternIEnumerator(toyId, types, strengthValues.ToArray(), timeSec, intervalsMs)));
                 }
                 //如果支持双震发送协程
                 if (patternCoroutines.ContainsKey(toyId))
@@ -1436,9 +1436,9 @@ namespace Brilenor.UnityKit.WinBle
         {
             foreach (string toyId in toyIds)
             {
-                if (myCoroutine.ContainsKey(toyId))
+                if (sendCoroutines.ContainsKey(toyId))
                 {
-                    StopCoroutine(myCoroutine[toyId]);
+                    StopCoroutine(sendCoroutines[toyId]);
                 }
 
                 if (patternCoroutines.ContainsKey(toyId))
@@ -1469,8 +1469,8 @@ namespace Brilenor.UnityKit.WinBle
         private IEnumerator SendFunctionsIEnumerator(string toyId, List<BrilenorCommand> commands, float timeSec, float loopRunning, float loopPause)
         {
             bool isMultiply = isSupportMultiplyCommand(toyId);
-            BrilenorCommand dd = commands.Find(t => t.type == BrilenorCommandType.POSITION);
-            var isSolaceProCommand = dd != null;
+            BrilenorCommand positionCommand = commands.Find(t => t.type == BrilenorCommandType.POSITION);
+            var isSolaceProCommand = positionCommand != null;
             var sendFunctionTime = Time.realtimeSinceStartup + timeSec; //结束发送协程时刻
             if (loopRunning==0)
             {
@@ -1809,11 +1809,11 @@ namespace Brilenor.UnityKit.WinBle
                 }
                 else if (operateType == PatternOperate.Add)
                 {
-                    SendStr str = new SendStr();
-                    str.id = toyId;
-                    str.value = value;
-                    str.commandType = commandType;
-                    listSendCommand.Add(str);
+                    QueuedCommand command = new QueuedCommand();
+                    command.id = toyId;
+                    command.value = value;
+                    command.commandType = commandType;
+                    listSendCommand.Add(command);
                 }
             }
         }
@@ -2041,8 +2041,8 @@ namespace Brilenor.UnityKit.WinBle
 
             if (positionCommand != null)
             {
-                var xx = commands.Find(t => t.type == BrilenorCommandType.THRUSTRING);
-                if (xx == null)
+                var thrustCommand = commands.Find(t => t.type == BrilenorCommandType.THRUSTRING);
+                if (thrustCommand == null)
                 {
                     var valueCommand = commands.Find(t => t.type == BrilenorCommandType.VIBTATE);
                     if (valueCommand != null)
@@ -2056,7 +2056,7 @@ namespace Brilenor.UnityKit.WinBle
                 }
                 else
                 {
-                    strokeLow = xx.value * 5;
+                    strokeLow = thrustCommand.value * 5;
                 }
                 if (strokeLow <= 0)
                 {
@@ -2229,19 +2229,19 @@ namespace Brilenor.UnityKit.WinBle
         }
         private void WriteMultiplyCommand(string id, List<BrilenorCommand> commands, bool isStop = false)
         {
-            string str;
-            bool flag = allToysType.TryGetValue(id, out str);
+            string typeName;
+            bool flag = allToysType.TryGetValue(id, out typeName);
             if (flag)
             {
-                SupportMotors motors = GetMultiplyCommandsRank(str);
+                SupportMotors motors = GetMultiplyCommandsRank(typeName);
                 if (motors != null)
                 {
-                    SupportMultiply value;
-                    bool ff = supportMultiplyDic.TryGetValue(str, out value);
+                    SupportMultiply supportMultiply;
+                    bool ff = supportMultiplyDic.TryGetValue(typeName, out supportMultiply);
                     if (ff)
                     {
-                        BrilenorCommand vi = commands.Find(t => t.type == BrilenorCommandType.VIBTATE);
-                        if (vi != null)
+                        BrilenorCommand vibrateCommand = commands.Find(t => t.type == BrilenorCommandType.VIBTATE);
+                        if (vibrateCommand != null)
                         {
                             if (motors.motorsCommand.Contains(BrilenorCommandType.VIBTATE1))
                             {
@@ -2250,7 +2250,7 @@ namespace Brilenor.UnityKit.WinBle
                                 {
                                     command = new BrilenorCommand();
                                     command.type = BrilenorCommandType.VIBTATE1;
-                                    command.value = vi.value;
+                                    command.value = vibrateCommand.value;
                                     commands.Add(command);
                                 }
                             }
@@ -2261,7 +2261,7 @@ namespace Brilenor.UnityKit.WinBle
                                 {
                                     command = new BrilenorCommand();
                                     command.type = BrilenorCommandType.VIBTATE2;
-                                    command.value = vi.value;
+                                    command.value = vibrateCommand.value;
                                     commands.Add(command);
                                 }
                             }
@@ -2272,29 +2272,29 @@ namespace Brilenor.UnityKit.WinBle
                                 {
                                     command = new BrilenorCommand();
                                     command.type = BrilenorCommandType.VIBTATE3;
-                                    command.value = vi.value;
+                                    command.value = vibrateCommand.value;
                                     commands.Add(command);
                                 }
                             }
                         }
-                        string ss = value.order ?? "";
+                        string line = supportMultiply.order ?? "";
                         for (int i = 0; i < motors.motorsCommand.Count; i++)
                         {
                             BrilenorCommand command = commands.Find(t => t.type == motors.motorsCommand[i]);
                             if (command != null)
                             {
-                                ss = ss + ":" + command.value;
+                                line = line + ":" + command.value;
                             }
                             else
                             {
-                                ss += ":" + -1;
+                                line += ":" + -1;
                             }
                         }
-                        ss += ";";
+                        line += ";";
                         int index = allToysBackground.FindIndex(t => t.id == id);
                         if (index >= 0)
                         {
-                            Write(id, allToysBackground[index].servicesUuid, allToysBackground[index].writeId, ss + ";");
+                            Write(id, allToysBackground[index].servicesUuid, allToysBackground[index].writeId, line + ";");
                         }
                     }
                 }
