@@ -631,10 +631,10 @@ namespace Brilenor.UnityKit.WinBle
                         {
                             if (this.feedback.ContainsKey(id))
                             {
-                                int type = Convert.ToInt32(temp[1]) * 5;
+                                int level = Convert.ToInt32(temp[1]) * 5;
                                 int k3 = Convert.ToInt32(temp[2].Split(';')[0]);
                                 BrilenorDataReportingEventType eventType = BrilenorDataReportingEventType.SHAKE;
-                                this.feedback[id].Invoke(id, eventType, -1, type);
+                                this.feedback[id].Invoke(id, eventType, -1, level);
                                 if (k3 == 1)
                                 {
                                     this.feedback[id].Invoke(id, BrilenorDataReportingEventType.SHAKE_TIMES, -1, 1);
@@ -2036,7 +2036,7 @@ namespace Brilenor.UnityKit.WinBle
             {
                 return;
             }
-            int strokeLow = 0;
+            int speed = 0;
             BrilenorSolaceProCommand positionCommand = (BrilenorSolaceProCommand)commands.Find(t => t is BrilenorSolaceProCommand);
 
             if (positionCommand != null)
@@ -2047,31 +2047,31 @@ namespace Brilenor.UnityKit.WinBle
                     var valueCommand = commands.Find(t => t.type == BrilenorCommandType.VIBTATE);
                     if (valueCommand != null)
                     {
-                        strokeLow = valueCommand.value * 5;
+                        speed = valueCommand.value * 5;
                     }
                     else
                     {
-                        strokeLow = positionCommand.value;
+                        speed = positionCommand.value;
                     }
                 }
                 else
                 {
-                    strokeLow = thrustCommand.value * 5;
+                    speed = thrustCommand.value * 5;
                 }
-                if (strokeLow <= 0)
+                if (speed <= 0)
                 {
-                    strokeLow = 0;
+                    speed = 0;
                 }
-                else if (strokeLow >= 100)
+                else if (speed >= 100)
                 {
-                    strokeLow = 100;
+                    speed = 100;
                 }
                 byte[] cmd = new byte[] { Convert.ToByte('F'), Convert.ToByte('L'), Convert.ToByte('V'), Convert.ToByte('S'), Convert.ToByte(':'), Convert.ToByte(0x00), Convert.ToByte(0x00), Convert.ToByte(0x00), Convert.ToByte(';') };
-                cmd[5] = (byte)strokeLow; //速度
+                cmd[5] = (byte)speed; //速度
                 cmd[6] = (byte)positionCommand.strokeLow; //舒适区间起始
                 cmd[7] = (byte)positionCommand.strokeHigh; //舒适区间结束
-                string SolacePro = Encoding.GetEncoding("ISO-8859-1").GetString(cmd);
-                Write(id, allToysBackground[index].servicesUuid, allToysBackground[index].writeId, SolacePro);
+                string text = Encoding.GetEncoding("ISO-8859-1").GetString(cmd);
+                Write(id, allToysBackground[index].servicesUuid, allToysBackground[index].writeId, text);
             }
             else
             {
