@@ -1196,7 +1196,7 @@ namespace Brilenor.UnityKit.WinBle
                     {
                         for (int i = newCommands.Count - 1; i >= 0; i--)
                         {
-                            if (!BrilenorSupportCommands[value.ToLower()].Contains(newCommands[i].type) && newCommands[i].type!=0)
+                            if (!BrilenorSupportCommands[value.ToLower()].Contains(newCommands[i].type) && newCommands[i].type != BrilenorCommandType.VIBTATE)
                             {
                                 newCommands.RemoveAt(i);
                             }
@@ -1335,7 +1335,7 @@ namespace Brilenor.UnityKit.WinBle
                         {
                             for (int i = types.Count - 1; i >= 0; i--)
                             {
-                                if (!BrilenorSupportCommands[value.ToLower()].Contains(types[i]) && types[i]!=0)
+                                if (!BrilenorSupportCommands[value.ToLower()].Contains(types[i]) && types[i] != BrilenorCommandType.VIBTATE)
                                 {
                                     types.RemoveAt(i);
                                 }
