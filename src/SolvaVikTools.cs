@@ -484,7 +484,7 @@ namespace Brilenor.UnityKit.WinBle
             }
 
 
-            string name = BrilenorForUnity.Current.name;
+            _ = BrilenorForUnity.Current; // 创建主线程队列
         }
 
         private void Start()
@@ -1079,7 +1079,7 @@ namespace Brilenor.UnityKit.WinBle
         private void Subscribe(string deviceId, string serviceUuid, string characteristicId)
         {
             isSubscribed = true;
-            bool result = BleApi.SubscribeCharacteristic(deviceId, serviceUuid, characteristicId, false);
+            BleApi.SubscribeCharacteristic(deviceId, serviceUuid, characteristicId, false);
         }
 
         private void Write(string deviceId, string serviceUuid, string characteristicId, string text)
@@ -1828,7 +1828,7 @@ namespace Brilenor.UnityKit.WinBle
         private List<int> getPumpValue(int[] values, float sec, int ms)
         {
             List<int> pumpValue = new List<int>();
-            int pump_len = (int)Mathf.Ceil((float)(sec) / 6);
+            int pump_len = (int)Mathf.Ceil(sec / 6);
             if (sec == int.MaxValue)
             {
                 pump_len = 1;
@@ -1862,7 +1862,7 @@ namespace Brilenor.UnityKit.WinBle
                 {
                     sums += temp_pump[i * pump_strength_num + j];
                 }
-                pumpValue.Add((int)(sums / pump_strength_num));
+                pumpValue.Add(sums / pump_strength_num);
             }
             return pumpValue;
         }
@@ -2066,7 +2066,7 @@ namespace Brilenor.UnityKit.WinBle
                 {
                     speed = 100;
                 }
-                byte[] cmd = new byte[] { Convert.ToByte('F'), Convert.ToByte('L'), Convert.ToByte('V'), Convert.ToByte('S'), Convert.ToByte(':'), Convert.ToByte(0x00), Convert.ToByte(0x00), Convert.ToByte(0x00), Convert.ToByte(';') };
+                byte[] cmd = new byte[] { (byte)'F', (byte)'L', (byte)'V', (byte)'S', (byte)':', 0x00, 0x00, 0x00, (byte)';' };
                 cmd[5] = (byte)speed; //速度
                 cmd[6] = (byte)positionCommand.strokeLow; //舒适区间起始
                 cmd[7] = (byte)positionCommand.strokeHigh; //舒适区间结束
@@ -2199,12 +2199,10 @@ namespace Brilenor.UnityKit.WinBle
             else
             {
                 string typeName;
-                var result = allToysType.TryGetValue(id, out typeName);
-                if (result)
+                if (allToysType.TryGetValue(id, out typeName))
                 {
                     SupportMultiply supportMultiply;
-                    bool r = supportMultiplyDic.TryGetValue(typeName, out supportMultiply);
-                    if (r)
+                    if (supportMultiplyDic.TryGetValue(typeName, out supportMultiply))
                     {
                         return supportMultiply.minv <= toy.version && supportMultiply.maxv >= toy.version;
                     }
@@ -2230,15 +2228,13 @@ namespace Brilenor.UnityKit.WinBle
         private void WriteMultiplyCommand(string id, List<BrilenorCommand> commands, bool isStop = false)
         {
             string typeName;
-            bool flag = allToysType.TryGetValue(id, out typeName);
-            if (flag)
+            if (allToysType.TryGetValue(id, out typeName))
             {
                 SupportMotors motors = GetMultiplyCommandsRank(typeName);
                 if (motors != null)
                 {
                     SupportMultiply supportMultiply;
-                    bool ff = supportMultiplyDic.TryGetValue(typeName, out supportMultiply);
-                    if (ff)
+                    if (supportMultiplyDic.TryGetValue(typeName, out supportMultiply))
                     {
                         BrilenorCommand vibrateCommand = commands.Find(t => t.type == BrilenorCommandType.VIBTATE);
                         if (vibrateCommand != null)
@@ -2314,7 +2310,7 @@ namespace Brilenor.UnityKit.WinBle
             if (index >= 0)
             {
                 int groupNum = (int)Mathf.Ceil(addPatternList.Count / 60f);
-                int type = 0x50;
+                int type;
                 for (int m = 0; m < groupNum; m++)
                 {
                     if (m == 0)
@@ -2328,7 +2324,7 @@ namespace Brilenor.UnityKit.WinBle
                     int num = 0;
                     byte[] bytesTemp = new byte[4];
                     List<byte> commands = new List<byte>();
-                    for (int j = (m) * 60; j < (m + 1) * 60; j++)
+                    for (int j = m * 60; j < (m + 1) * 60; j++)
                     {
                         if (j < addPatternList.Count)
                         {
@@ -2338,7 +2334,7 @@ namespace Brilenor.UnityKit.WinBle
                     commands.Add(0xAA);
                     commands.Add((byte)type);
                     commands.Add((byte)(num * 4));
-                    for (int j = (m) * 60; j < (m + 1) * 60; j++)
+                    for (int j = m * 60; j < (m + 1) * 60; j++)
                     {
                         if (j >= addPatternList.Count)
                         {
@@ -2403,7 +2399,7 @@ namespace Brilenor.UnityKit.WinBle
             byte polynomial = 0xB1;
             for (int i = 0; i < ByteArray.Length; i++)
             {
-                int data = (int)ByteArray[i];
+                int data = ByteArray[i];
                 if (RefIn)
                 {
                     data = reverseBits(data);
@@ -2413,8 +2409,7 @@ namespace Brilenor.UnityKit.WinBle
                 crc ^= data;
                 for (int i1 = 0; i1 < 8; i1++)
                 {
-                    ulong as1 = (ulong)(crc);
-                    crc = ((crc & 0x80) != 0 ? (int)((as1) << 1 ^ polynomial) : (int)((as1) << 1));
+                    crc = (crc & 0x80) != 0 ? (crc << 1) ^ polynomial : crc << 1;
                 }
             }
             crc &= 0xff;
