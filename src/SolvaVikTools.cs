@@ -43,7 +43,7 @@ namespace Brilenor.UnityKit.WinBle
         private bool isScanningCharacteristics = false; // 正在扫描characteristics
         private bool isSubscribed = false;// 已经订阅某个device id, 相当于开启监听
         private Dictionary<string, Coroutine> sendCoroutines = new Dictionary<string, Coroutine>();    // 控制send functions的协程对象
-        private Dictionary<string, Coroutine> patternCoroutines = new Dictionary<string, Coroutine>(); // 控制send patterns陀螺的协程
+        private Dictionary<string, Coroutine> patternCoroutines = new Dictionary<string, Coroutine>(); // 控制send patterns的协程
 
         private Dictionary<string, string> allToysType = new Dictionary<string, string>();
 

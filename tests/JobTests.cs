@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using static Brilenor.UnityKit.WinBle.BrilenorCommandType;
 
-// one test for each job of ../shared/jobs.md, through the SDK as Unity starts it
+// one test for each job of the SDK, through it as Unity starts it
 public class JobTests
 {
     private SolvaVikTools tools = Sdk.Tools;
