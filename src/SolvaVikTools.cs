@@ -310,62 +310,62 @@ namespace Brilenor.UnityKit.WinBle
                     }
                     if (toySupport.motors != null && toySupport.motors.Count > 0)
                     {
-                        SupportMotors supply = new SupportMotors();
-                        supply.motorsCommand = new List<BrilenorCommandType>();
-                        foreach (List<string> list2 in toySupport.motors)
+                        SupportMotors motors = new SupportMotors();
+                        motors.motorsCommand = new List<BrilenorCommandType>();
+                        foreach (List<string> motor in toySupport.motors)
                         {
-                            if (list2.Count > 0)
+                            if (motor.Count > 0)
                             {
-                                string str2 = list2[list2.Count - 1];
-                                if (str2 == "v")
+                                string function = motor[motor.Count - 1];
+                                if (function == "v")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.VIBTATE);
+                                    motors.motorsCommand.Add(BrilenorCommandType.VIBTATE);
                                 }
-                                else if (str2 == "v1")
+                                else if (function == "v1")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.VIBTATE1);
+                                    motors.motorsCommand.Add(BrilenorCommandType.VIBTATE1);
                                 }
-                                else if (str2 == "v2")
+                                else if (function == "v2")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.VIBTATE2);
+                                    motors.motorsCommand.Add(BrilenorCommandType.VIBTATE2);
                                 }
-                                else if (str2 == "v3")
+                                else if (function == "v3")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.VIBTATE3);
+                                    motors.motorsCommand.Add(BrilenorCommandType.VIBTATE3);
                                 }
-                                else if (str2 == "p")
+                                else if (function == "p")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.PUMP);
+                                    motors.motorsCommand.Add(BrilenorCommandType.PUMP);
                                 }
-                                else if (str2 == "r")
+                                else if (function == "r")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.ROTATE);
+                                    motors.motorsCommand.Add(BrilenorCommandType.ROTATE);
                                 }
-                                else if (str2 == "s")
+                                else if (function == "s")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.SUCTION);
+                                    motors.motorsCommand.Add(BrilenorCommandType.SUCTION);
                                 }
-                                else if (str2 == "f")
+                                else if (function == "f")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.FINGERING);
+                                    motors.motorsCommand.Add(BrilenorCommandType.FINGERING);
                                 }
-                                else if (str2 == "d")
+                                else if (function == "d")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.DEPTH);
+                                    motors.motorsCommand.Add(BrilenorCommandType.DEPTH);
                                 }
-                                else if (str2 == "t")
+                                else if (function == "t")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.THRUSTRING);
+                                    motors.motorsCommand.Add(BrilenorCommandType.THRUSTRING);
                                 }
-                                else if (str2 == "o")
+                                else if (function == "o")
                                 {
-                                    supply.motorsCommand.Add(BrilenorCommandType.OSCILLATE);
+                                    motors.motorsCommand.Add(BrilenorCommandType.OSCILLATE);
                                 }
                             }
                         }
                         if (!supportMotorsDic.ContainsKey(toySupport.type.ToLower()))
                         {
-                            supportMotorsDic.Add(toySupport.type.ToLower(), supply);
+                            supportMotorsDic.Add(toySupport.type.ToLower(), motors);
                         }
                     }
                 }
